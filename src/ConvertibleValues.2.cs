@@ -167,7 +167,7 @@ public partial class ConvertibleValues
 			return new FloatValue(lhs_ * rhs_);
 		}
 
-		public override IntPtr ToIntPtr()
+		public override IntPtr AsIntPtr()
 		{
 			// On a 32-bit process the float is narrowed through int so the value fits the pointer
 			// size.
@@ -261,6 +261,7 @@ public partial class ConvertibleValues
 
 		public override ulong AsUInt64() { return (ulong)floatValue; }
 		public override byte AsByte() { return (byte)floatValue; }
+		public FloatValue(float value) { floatValue = value; }
 	}
 
 	private sealed partial class DoubleValue : NumericValue

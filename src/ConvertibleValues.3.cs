@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 public partial class ConvertibleValues
 {
@@ -105,7 +106,7 @@ public partial class ConvertibleValues
 
         public override ValueNode Dereference()
         {
-            // A fresh node is returned so that a later SetValue on either node leaves the other
+            // A fresh node is returned so that a later Assign on either node leaves the other
             // unchanged.
             return new DoubleValue(doubleValue);
         }
@@ -115,7 +116,7 @@ public partial class ConvertibleValues
             return TypeCode.Double;
         }
 
-        public override IntPtr ToIntPtr()
+        public override IntPtr AsIntPtr()
         {
             long result;
             if (IntPtr.Size == 4)
@@ -141,11 +142,16 @@ public partial class ConvertibleValues
             return (ushort)doubleValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             // This is an unboxing cast, so the argument must be a boxed double exactly; a boxed
             // int or float throws InvalidCastException instead of converting.
             doubleValue = (double)value;
+        }
+
+        public DoubleValue(double value)
+        {
+            doubleValue = value;
         }
     }
 
@@ -153,7 +159,7 @@ public partial class ConvertibleValues
     {
         private string text;
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             // A null stays null rather than becoming text. Any other value is turned into text by
             // Convert.ToString.
@@ -229,7 +235,7 @@ public partial class ConvertibleValues
             return (sbyte)shortValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             shortValue = Convert.ToInt16(value);
         }
@@ -248,6 +254,11 @@ public partial class ConvertibleValues
         {
             return shortValue;
         }
+
+        public Int16Value(short value)
+        {
+            shortValue = value;
+        }
     }
 
     private sealed partial class UInt16Value : ValueNode
@@ -264,7 +275,7 @@ public partial class ConvertibleValues
             return ushortValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             ushortValue = Convert.ToUInt16(value);
         }
@@ -305,6 +316,11 @@ public partial class ConvertibleValues
         {
             return (byte)ushortValue;
         }
+
+        public UInt16Value(ushort value)
+        {
+            ushortValue = value;
+        }
     }
 
     private sealed partial class BoolValue : ValueNode
@@ -332,11 +348,16 @@ public partial class ConvertibleValues
             return boolValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             // Convert.ToBoolean maps any nonzero number to true and accepts the texts "True" and
             // "False".
             boolValue = Convert.ToBoolean(value);
+        }
+
+        public BoolValue(bool value)
+        {
+            boolValue = value;
         }
     }
 
@@ -371,7 +392,7 @@ public partial class ConvertibleValues
             return (byte)charValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             charValue = Convert.ToChar(value);
         }
@@ -417,7 +438,7 @@ public partial class ConvertibleValues
             return byteValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             byteValue = Convert.ToByte(value);
         }
@@ -461,6 +482,11 @@ public partial class ConvertibleValues
         public override byte AsByte()
         {
             return byteValue;
+        }
+
+        public ByteValue(byte value)
+        {
+            byteValue = value;
         }
     }
 
@@ -511,7 +537,7 @@ public partial class ConvertibleValues
             return (uint)sbyteValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             sbyteValue = Convert.ToSByte(value);
         }
@@ -519,6 +545,11 @@ public partial class ConvertibleValues
         public override ushort AsUInt16()
         {
             return (ushort)sbyteValue;
+        }
+
+        public SByteValue(sbyte value)
+        {
+            sbyteValue = value;
         }
     }
 
@@ -563,7 +594,7 @@ public partial class ConvertibleValues
             return uintValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             uintValue = Convert.ToUInt32(value);
         }
@@ -646,7 +677,7 @@ public partial class ConvertibleValues
             return (sbyte)ulongValue;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             ulongValue = Convert.ToUInt64(value);
         }
@@ -659,6 +690,11 @@ public partial class ConvertibleValues
         public override ushort AsUInt16()
         {
             return (ushort)ulongValue;
+        }
+
+        public UInt64Value(ulong value)
+        {
+            ulongValue = value;
         }
     }
 
@@ -706,7 +742,7 @@ public partial class ConvertibleValues
             return objectValue != null;
         }
 
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             objectValue = value;
         }
@@ -780,6 +816,29 @@ public partial class ConvertibleValues
                 return TypeCode.UInt64;
             }
             return TypeCode.UInt32;
+        }
+
+        public override object GetRawValue()
+        {
+            return boxedObject;
+        }
+
+        public override Type GetValueType()
+        {
+            return targetType;
+        }
+
+        public override IntPtr AsIntPtr()
+        {
+            return inner.AsIntPtr();
+        }
+
+        public unsafe ConditionNode(object boxedObject, Type targetType)
+        {
+            // A null boxed pointer is held as address zero.
+            this.boxedObject = boxedObject;
+            this.targetType = targetType;
+            inner = new UIntPtrValue(boxedObject == null ? UIntPtr.Zero : new UIntPtr(Pointer.Unbox(boxedObject)));
         }
     }
 }

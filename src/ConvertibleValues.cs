@@ -69,12 +69,22 @@ public partial class ConvertibleValues
             return Convert.ToChar(this.GetRawValue());
         }
 
-        public virtual UIntPtr AsNativeUInt()
+        public virtual UIntPtr AsUIntPtr()
         {
             object value = this.GetRawValue();
             // Only an exact UIntPtr is accepted. Null or any other type throws.
             if (value != null && value.GetType() == typeof(UIntPtr))
                 return (UIntPtr)value;
+
+            throw new InvalidOperationException();
+        }
+
+        public virtual IntPtr AsIntPtr()
+        {
+            object value = this.GetRawValue();
+            // Only an exact IntPtr is accepted. Null or any other type throws.
+            if (value != null && value.GetType() == typeof(IntPtr))
+                return (IntPtr)value;
 
             throw new InvalidOperationException();
         }
@@ -103,6 +113,40 @@ public partial class ConvertibleValues
         {
             throw new InvalidOperationException();
         }
+
+        public abstract object GetRawValue();
+
+        public abstract ValueNode Dereference();
+
+        public virtual Type GetValueType()
+        {
+            return this.GetRawValue().GetType();
+        }
+
+        public virtual void Assign(object value)
+        {
+            throw new InvalidOperationException();
+        }
+
+        public virtual int AsInt32()
+        {
+            return Convert.ToInt32(this.GetRawValue());
+        }
+
+        public virtual long AsInt64()
+        {
+            return Convert.ToInt64(this.GetRawValue());
+        }
+
+        public virtual uint AsUInt32()
+        {
+            return Convert.ToUInt32(this.GetRawValue());
+        }
+
+        public virtual byte AsByte()
+        {
+            return Convert.ToByte(this.GetRawValue());
+        }
     }
 
     private abstract class NumericValue : ValueNode
@@ -126,7 +170,7 @@ public partial class ConvertibleValues
     {
         private int intValue;
 
-        public override UIntPtr AsNativeUInt()
+        public override UIntPtr AsUIntPtr()
         {
             // The cast zero-extends instead of sign-extending, so -1 becomes 0xFFFFFFFF.
             return new UIntPtr((uint)this.intValue);
@@ -223,7 +267,7 @@ public partial class ConvertibleValues
         }
 
         /// <summary>
-        /// Returns a fresh copy, so SetValue on the result leaves this node unchanged.
+        /// Returns a fresh copy, so Assign on the result leaves this node unchanged.
         /// </summary>
         public override ValueNode Dereference()
         {
@@ -270,7 +314,7 @@ public partial class ConvertibleValues
             return new Int32Value(signedValue >> (shiftCount & 31));
         }
 
-        public override IntPtr AsNativeInt()
+        public override IntPtr AsIntPtr()
         {
             return new IntPtr(this.intValue);
         }
@@ -279,7 +323,7 @@ public partial class ConvertibleValues
         /// Convert.ToInt32 rounds fractional input to even and throws OverflowException when the
         /// value is out of range.
         /// </summary>
-        public override void SetValue(object value)
+        public override void Assign(object value)
         {
             this.intValue = Convert.ToInt32(value);
         }
@@ -438,6 +482,11 @@ public partial class ConvertibleValues
         {
             return (sbyte)this.intValue;
         }
+
+        public Int32Value(int value)
+        {
+            this.intValue = value;
+        }
     }
 
     private sealed partial class Int64Value : NumericValue
@@ -454,7 +503,7 @@ public partial class ConvertibleValues
             return (sbyte)this.longValue;
         }
 
-        public override IntPtr AsNativeInt()
+        public override IntPtr AsIntPtr()
         {
             // On a 32-bit process, IntPtr(long) throws for values outside the int range. Casting
             // to int first keeps the low 32 bits and sign-extends them instead.
@@ -515,11 +564,11 @@ public partial class ConvertibleValues
         }
 
         /// <summary>
-        /// Relies on AsNativeInt, so on a 32-bit process the pointer holds only the low 32 bits.
+        /// Relies on AsIntPtr, so on a 32-bit process the pointer holds only the low 32 bits.
         /// </summary>
         public override unsafe void* AsPointer()
         {
-            return this.AsNativeInt().ToPointer();
+            return this.AsIntPtr().ToPointer();
         }
 
         public static ValueNode Divide(ValueNode left, ValueNode right, bool isUnsigned)
@@ -586,6 +635,11 @@ public partial class ConvertibleValues
         public override bool AsBoolean()
         {
             return this.longValue != 0;
+        }
+
+        public Int64Value(long value)
+        {
+            this.longValue = value;
         }
     }
 }

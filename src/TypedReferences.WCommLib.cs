@@ -5,8 +5,21 @@ using System.Threading;
 
 public partial class ConvertibleValues
 {
+    private abstract class MemberAccessor : ValueNode
+    {
+    }
+
     private sealed partial class ForwardingWrapper : NumericValue
     {
+        private ValueNode wrapped;
+
+        public override object GetRawValue()
+        {
+            object result = wrapped.GetRawValue();
+            Thread.MemoryBarrier();
+            return result;
+        }
+
         public override void SetFieldValue(FieldInfo field, object value)
         {
             // The full fence keeps this write from moving ahead of earlier memory operations.
@@ -41,6 +54,11 @@ public partial class ConvertibleValues
             double result = wrapped.AsDouble();
             Thread.MemoryBarrier();
             return result;
+        }
+
+        public ForwardingWrapper(ValueNode wrapped)
+        {
+            this.wrapped = wrapped;
         }
     }
 
@@ -125,6 +143,12 @@ public partial class ConvertibleValues
         {
             return new FieldStore(fieldInfo, target);
         }
+
+        public FieldStore(FieldInfo fieldInfo, ValueNode target)
+        {
+            this.fieldInfo = fieldInfo;
+            this.target = target;
+        }
     }
 
     private sealed partial class ArrayElementAccessor : MemberAccessor
@@ -202,6 +226,12 @@ public partial class ConvertibleValues
             }
             array.SetValue(value, index);
         }
+
+        public ArrayElementAccessor(Array array, int index)
+        {
+            this.array = array;
+            this.index = index;
+        }
     }
 
     private sealed partial class CallValue : NumericValue
@@ -238,6 +268,11 @@ public partial class ConvertibleValues
         public override ValueNode Dereference()
         {
             return new CallValue(methodBase);
+        }
+
+        public CallValue(MethodBase methodBase)
+        {
+            this.methodBase = methodBase;
         }
     }
 
@@ -359,6 +394,12 @@ public partial class ConvertibleValues
         {
             return pointer;
         }
+
+        public IntPtrValue(IntPtr value)
+        {
+            pointer = value;
+            valueAccessor = WrapIntPtr(pointer);
+        }
     }
 
     private sealed partial class UIntPtrValue : NumericValue
@@ -471,6 +512,12 @@ public partial class ConvertibleValues
         public override double AsDouble()
         {
             return valueAccessor.AsDouble();
+        }
+
+        public UIntPtrValue(UIntPtr value)
+        {
+            pointer = value;
+            valueAccessor = WrapUIntPtr(pointer);
         }
     }
 
@@ -627,6 +674,12 @@ public partial class ConvertibleValues
         {
             return accessor.AsInt16();
         }
+
+        public EnumValue(Enum value)
+        {
+            enumValue = value;
+            accessor = WrapEnum(enumValue);
+        }
     }
 
     private sealed partial class PointerAccessor : MemberAccessor
@@ -680,6 +733,22 @@ public partial class ConvertibleValues
         {
             byte[] bytes = BitConverter.GetBytes(Marshal.ReadInt32(address));
             return BitConverter.ToSingle(bytes, 0);
+        }
+
+        public override object GetRawValue()
+        {
+            return Marshal.PtrToStructure(address, elementType);
+        }
+
+        public override ValueNode Dereference()
+        {
+            return new PointerAccessor(address, elementType);
+        }
+
+        public PointerAccessor(IntPtr address, Type elementType)
+        {
+            this.address = address;
+            this.elementType = elementType;
         }
     }
 }
