@@ -17,7 +17,7 @@ public partial class ConvertibleValues
 
     private sealed class Holder
     {
-        public string Name;
+        public string Name = "initial";
     }
 
     public class JobTests
@@ -220,9 +220,9 @@ public partial class ConvertibleValues
 
             Holder holder = new Holder();
             ValueNode name = new FieldStore(typeof(Holder).GetField("Name"), new ExceptionValue(holder));
+            Assert.Equal("initial", name.GetRawValue());
             name.Assign("first");
             Assert.Equal("first", holder.Name);
-            Assert.Equal("first", name.GetRawValue());
 
             object[] objects = new object[1];
             ValueNode chained = new ChainedAccessor(element, new ArrayElementAccessor(objects, 0));
