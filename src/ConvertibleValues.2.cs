@@ -202,9 +202,11 @@ public partial class ConvertibleValues
 				return checked((int)floatValue);
 			case TypeCode.UInt32:
 				return checked((uint)floatValue);
+			case TypeCode.Int64:
+				return checked((long)floatValue);
 			case TypeCode.UInt64:
 				return checked((ulong)floatValue);
-			// Target types without a case here, such as Int64, Single and Double, throw.
+			// Target types without a case here, such as Single and Double, throw.
 			default:
 				throw new ArgumentException();
 			}

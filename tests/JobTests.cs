@@ -167,6 +167,7 @@ public partial class ConvertibleValues
             Assert.Null(new ExceptionValue(null).ToString());
             Assert.Equal((byte)200, new FloatValue(200.9f).ConvertToType(typeof(byte), false));
             Assert.Equal((sbyte)100, new FloatValue(100f).ConvertToType(typeof(sbyte), true));
+            Assert.Equal(-3L, new FloatValue(-3.7f).ConvertToType(typeof(long), false));
         }
 
         [Fact]

@@ -34,7 +34,7 @@ public partial class ConvertibleValues
             Assert.Throws<OverflowException>(() => new FloatValue(-1f).ConvertToType(typeof(sbyte), true));
             Assert.Throws<OverflowException>(() => new FloatValue(float.NaN).ConvertToType(typeof(int), false));
             Assert.Throws<OverflowException>(() => new FloatValue(-1f).ConvertToType(typeof(UIntPtr), false));
-            Assert.Throws<ArgumentException>(() => new FloatValue(1f).ConvertToType(typeof(long), false));
+            Assert.Throws<ArgumentException>(() => new FloatValue(1f).ConvertToType(typeof(double), false));
             Assert.Equal(new IntPtr(-3), new FloatValue(-3.7f).ConvertToType(typeof(IntPtr), false));
         }
 
