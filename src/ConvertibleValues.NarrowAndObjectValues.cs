@@ -698,7 +698,7 @@ public partial class ConvertibleValues
         }
     }
 
-    private sealed class ExceptionValue : NumericValue
+    private sealed class ObjectValue : NumericValue
     {
         private object objectValue;
 
@@ -749,7 +749,7 @@ public partial class ConvertibleValues
 
         public override ValueNode Dereference()
         {
-            return new ExceptionValue(objectValue);
+            return new ObjectValue(objectValue);
         }
 
         public override object GetRawValue()
@@ -757,13 +757,13 @@ public partial class ConvertibleValues
             return objectValue;
         }
 
-        public ExceptionValue(object value)
+        public ObjectValue(object value)
         {
             objectValue = value;
         }
     }
 
-    private sealed partial class ConditionNode : NumericValue
+    private sealed partial class PointerValue : NumericValue
     {
         private ValueNode inner;
         private Type targetType;
@@ -799,7 +799,7 @@ public partial class ConvertibleValues
         public override ValueNode Dereference()
         {
             // The copy is rebuilt from the boxed object and target type, not from the inner node.
-            return new ConditionNode(boxedObject, targetType);
+            return new PointerValue(boxedObject, targetType);
         }
 
         public override object ConvertToType(Type type, bool flag)
@@ -833,7 +833,7 @@ public partial class ConvertibleValues
             return inner.AsIntPtr();
         }
 
-        public unsafe ConditionNode(object boxedObject, Type targetType)
+        public unsafe PointerValue(object boxedObject, Type targetType)
         {
             // A null boxed pointer is held as address zero.
             this.boxedObject = boxedObject;

@@ -104,7 +104,7 @@ public partial class ConvertibleValues
         }
     }
 
-    private sealed partial class FieldStore : MemberAccessor
+    private sealed partial class FieldAccessor : MemberAccessor
     {
         private ValueNode target;
         private FieldInfo fieldInfo;
@@ -141,10 +141,10 @@ public partial class ConvertibleValues
 
         public override ValueNode Dereference()
         {
-            return new FieldStore(fieldInfo, target);
+            return new FieldAccessor(fieldInfo, target);
         }
 
-        public FieldStore(FieldInfo fieldInfo, ValueNode target)
+        public FieldAccessor(FieldInfo fieldInfo, ValueNode target)
         {
             this.fieldInfo = fieldInfo;
             this.target = target;
@@ -234,7 +234,7 @@ public partial class ConvertibleValues
         }
     }
 
-    private sealed partial class CallValue : NumericValue
+    private sealed partial class MethodValue : NumericValue
     {
         private MethodBase methodBase;
 
@@ -267,10 +267,10 @@ public partial class ConvertibleValues
 
         public override ValueNode Dereference()
         {
-            return new CallValue(methodBase);
+            return new MethodValue(methodBase);
         }
 
-        public CallValue(MethodBase methodBase)
+        public MethodValue(MethodBase methodBase)
         {
             this.methodBase = methodBase;
         }

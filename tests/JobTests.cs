@@ -128,11 +128,11 @@ public partial class ConvertibleValues
             Assert.Equal(4, DoubleValue.Compare(new DoubleValue(1), new DoubleValue(double.NaN), false).AsInt32());
 
             object shared = new object();
-            ValueNode left = new ExceptionValue(shared);
-            Assert.Equal(2, ExceptionValue.Compare(left, new ExceptionValue(shared)).AsInt32());
-            Assert.Equal(4, ExceptionValue.Compare(left, new ExceptionValue(new object())).AsInt32());
-            Assert.Equal(8, ExceptionValue.Compare(left, new ExceptionValue(null)).AsInt32());
-            Assert.Equal(4, ExceptionValue.Compare(new ExceptionValue(null), left).AsInt32());
+            ValueNode left = new ObjectValue(shared);
+            Assert.Equal(2, ObjectValue.Compare(left, new ObjectValue(shared)).AsInt32());
+            Assert.Equal(4, ObjectValue.Compare(left, new ObjectValue(new object())).AsInt32());
+            Assert.Equal(8, ObjectValue.Compare(left, new ObjectValue(null)).AsInt32());
+            Assert.Equal(4, ObjectValue.Compare(new ObjectValue(null), left).AsInt32());
         }
 
         [Fact]
@@ -160,11 +160,11 @@ public partial class ConvertibleValues
             // Kinds without their own reading fall back to Convert on the raw value.
             Assert.Equal(12, new StringNode("12").AsInt32());
             Assert.Throws<OverflowException>(() => new StringNode("300").AsByte());
-            Assert.Equal(new IntPtr(5), new ExceptionValue(new IntPtr(5)).AsIntPtr());
-            Assert.Throws<InvalidOperationException>(() => new ExceptionValue(5).AsUIntPtr());
+            Assert.Equal(new IntPtr(5), new ObjectValue(new IntPtr(5)).AsIntPtr());
+            Assert.Throws<InvalidOperationException>(() => new ObjectValue(5).AsUIntPtr());
 
             Assert.Equal("-7", new Int32Value(-7).ToString());
-            Assert.Null(new ExceptionValue(null).ToString());
+            Assert.Null(new ObjectValue(null).ToString());
             Assert.Equal((byte)200, new FloatValue(200.9f).ConvertToType(typeof(byte), false));
             Assert.Equal((sbyte)100, new FloatValue(100f).ConvertToType(typeof(sbyte), true));
             Assert.Equal(-3L, new FloatValue(-3.7f).ConvertToType(typeof(long), false));
@@ -199,7 +199,7 @@ public partial class ConvertibleValues
             ValueNode big = new UInt64Value(0);
             big.Assign(3.5);
             Assert.Equal(4ul, big.AsUInt64());
-            Assert.Throws<InvalidOperationException>(() => new ConditionNode(null, typeof(int*)).Assign(1));
+            Assert.Throws<InvalidOperationException>(() => new PointerValue(null, typeof(int*)).Assign(1));
         }
 
         [Fact]
@@ -214,13 +214,13 @@ public partial class ConvertibleValues
             Assert.Equal(typeof(byte), element.GetValueType());
 
             Pair[] pairs = new Pair[1];
-            ValueNode y = new FieldStore(PairY, new ArrayElementAccessor(pairs, 0));
+            ValueNode y = new FieldAccessor(PairY, new ArrayElementAccessor(pairs, 0));
             y.Assign(7L);
             Assert.Equal(7L, pairs[0].Y);
             Assert.Equal(7L, y.Dereference().GetRawValue());
 
             Holder holder = new Holder();
-            ValueNode name = new FieldStore(typeof(Holder).GetField("Name"), new ExceptionValue(holder));
+            ValueNode name = new FieldAccessor(typeof(Holder).GetField("Name"), new ObjectValue(holder));
             Assert.Equal("initial", name.GetRawValue());
             name.Assign("first");
             Assert.Equal("first", holder.Name);
@@ -253,12 +253,12 @@ public partial class ConvertibleValues
             try
             {
                 Marshal.StructureToPtr(new Pair { X = 42, Y = -9 }, memory, false);
-                ValueNode pointer = new ConditionNode(Pointer.Box((void*)memory, typeof(Pair*)), typeof(Pair*));
-                Assert.Equal(-9L, new FieldStore(PairY, pointer).GetRawValue());
-                Assert.Equal(42, new FieldStore(PairX, pointer.Dereference()).GetRawValue());
+                ValueNode pointer = new PointerValue(Pointer.Box((void*)memory, typeof(Pair*)), typeof(Pair*));
+                Assert.Equal(-9L, new FieldAccessor(PairY, pointer).GetRawValue());
+                Assert.Equal(42, new FieldAccessor(PairX, pointer.Dereference()).GetRawValue());
                 Assert.Equal((long)memory, pointer.AsInt64());
                 Assert.True(pointer.AsBoolean());
-                Assert.False(new ConditionNode(null, typeof(Pair*)).AsBoolean());
+                Assert.False(new PointerValue(null, typeof(Pair*)).AsBoolean());
 
                 ValueNode cell = new PointerAccessor(memory, typeof(int));
                 Assert.Equal(42, cell.GetRawValue());
@@ -271,7 +271,7 @@ public partial class ConvertibleValues
             }
 
             MethodInfo method = typeof(JobTests).GetMethod(nameof(PointersAndNativeWidth));
-            ValueNode call = new CallValue(method);
+            ValueNode call = new MethodValue(method);
             Assert.Equal(method.MethodHandle.GetFunctionPointer(), call.AsIntPtr());
             Assert.True(call.AsBoolean());
             call.Assign(null);
@@ -311,7 +311,7 @@ public partial class ConvertibleValues
             Assert.Equal(-1L, wrapped.AsInt64());
 
             Pair[] pairs = new Pair[1];
-            ValueNode x = new FieldStore(PairX, new ForwardingWrapper(new ArrayElementAccessor(pairs, 0)));
+            ValueNode x = new FieldAccessor(PairX, new ForwardingWrapper(new ArrayElementAccessor(pairs, 0)));
             x.Assign(9);
             Assert.Equal(9, pairs[0].X);
             Assert.Equal(9, x.GetRawValue());
