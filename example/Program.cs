@@ -18,8 +18,8 @@ public partial class ConvertibleValues
 
         // Flags: 2 = equal, 4 = less, 8 = greater.
         ValueNode minusOne = new Int32Value(-1);
-        Console.WriteLine("compare -1 with 1, signed: " + Int32Value.Select(minusOne, one, false));
-        Console.WriteLine("compare -1 with 1, unsigned: " + Int32Value.Select(minusOne, one, true));
+        Console.WriteLine("compare -1 with 1, signed: " + Int32Value.Compare(minusOne, one, false));
+        Console.WriteLine("compare -1 with 1, unsigned: " + Int32Value.Compare(minusOne, one, true));
 
         byte[] bytes = new byte[1];
         ValueNode element = new ArrayElementAccessor(bytes, 0);

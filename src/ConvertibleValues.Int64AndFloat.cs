@@ -30,7 +30,7 @@ public partial class ConvertibleValues
 		/// This reinterprets the bits rather than converting the value, so -1 becomes
 		/// 18446744073709551615.
 		/// </summary>
-		public override ValueNode AsValue() { return new UInt64Value((ulong)longValue); }
+		public override ValueNode AsUnsigned() { return new UInt64Value((ulong)longValue); }
 		public override float AsSingle() { return longValue; }
 
 		public static ValueNode BitwiseOr(ValueNode lhs, ValueNode rhs)
@@ -141,10 +141,10 @@ public partial class ConvertibleValues
 
 		public static ValueNode Add(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
 		{
-			// With unsigned operands, an Int64Value is read through AsValue as its unsigned bit
+			// With unsigned operands, an Int64Value is read through AsUnsigned as its unsigned bit
 			// pattern, so -1 counts as about 1.8e19.
-			float lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsSingle();
+			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
+			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
 			return new FloatValue(lhs_ + rhs_);
 		}
 
@@ -162,8 +162,8 @@ public partial class ConvertibleValues
 
 		public static ValueNode Multiply(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsSingle();
+			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
+			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
 			return new FloatValue(lhs_ * rhs_);
 		}
 
@@ -216,8 +216,8 @@ public partial class ConvertibleValues
 
 		public static ValueNode Divide(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsSingle();
+			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
+			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
 			return new FloatValue(lhs_ / rhs_);
 		}
 
@@ -233,18 +233,18 @@ public partial class ConvertibleValues
 
 		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsSingle();
+			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
+			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
 			return new FloatValue(lhs_ - rhs_);
 		}
 
 		public override float AsSingle() { return floatValue; }
 
 		// Comparison flags: 2 = equal, 4 = less (or unordered), 8 = greater.
-		public static ValueNode ConvertToInt32(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
+		public static ValueNode Compare(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsSingle();
+			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
+			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
 			int flags;
 			if (lhs_ == rhs_)
 			{
@@ -277,15 +277,15 @@ public partial class ConvertibleValues
 
 		public static ValueNode Add(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
 		{
-			double lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsDouble();
-			double rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsDouble();
+			double lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsDouble();
+			double rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsDouble();
 			return new DoubleValue(lhs_ + rhs_);
 		}
 
 		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
 		{
-			double lhs_ = (unsigned_operands ? lhs.AsValue() : lhs).AsDouble();
-			double rhs_ = (unsigned_operands ? rhs.AsValue() : rhs).AsDouble();
+			double lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsDouble();
+			double rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsDouble();
 			return new DoubleValue(lhs_ - rhs_);
 		}
 

@@ -7,8 +7,8 @@ public partial class ConvertibleValues
     {
         public static ValueNode Multiply(ValueNode left, ValueNode right, bool overflowCheck, bool convertOperands)
         {
-            double leftValue = (convertOperands ? left.AsValue() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsValue() : right).AsDouble();
+            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
             double product;
             if (!overflowCheck)
             {
@@ -23,8 +23,8 @@ public partial class ConvertibleValues
 
         public static ValueNode Divide(ValueNode left, ValueNode right, bool convertOperands)
         {
-            double leftValue = (convertOperands ? left.AsValue() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsValue() : right).AsDouble();
+            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
             // A zero divisor never throws: 1.0 / 0.0 is positive infinity and 0.0 / 0.0 is NaN.
             return new DoubleValue(leftValue / rightValue);
         }
@@ -39,8 +39,8 @@ public partial class ConvertibleValues
         // Result flags: 2 = equal, 4 = less or unordered, 8 = greater.
         public static ValueNode Compare(ValueNode left, ValueNode right, bool convertOperands)
         {
-            double leftValue = (convertOperands ? left.AsValue() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsValue() : right).AsDouble();
+            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
             int result;
             // Equality is tested first, so 0.0 against -0.0 gives 2. Any NaN operand fails both
             // tests and lands on 4, as does 1.0 against 2.0; 3.0 against 2.0 gives 8.

@@ -39,7 +39,7 @@ public partial class ConvertibleValues
             return Convert.ToUInt64(this.GetRawValue());
         }
 
-        public virtual ValueNode AsValue()
+        public virtual ValueNode AsUnsigned()
         {
             return this;
         }
@@ -188,13 +188,13 @@ public partial class ConvertibleValues
         /// <summary>
         /// Reinterprets the bits as unsigned, so -1 becomes 4294967295.
         /// </summary>
-        public override ValueNode AsValue()
+        public override ValueNode AsUnsigned()
         {
             return new UInt32Value((uint)this.intValue);
         }
 
         // Result flags: 2 = equal, 4 = less, 8 = greater.
-        public static ValueNode Select(ValueNode left, ValueNode right, bool isUnsigned)
+        public static ValueNode Compare(ValueNode left, ValueNode right, bool isUnsigned)
         {
             int result;
             if (isUnsigned)
@@ -332,7 +332,7 @@ public partial class ConvertibleValues
         /// A zero divisor throws DivideByZeroException on both paths. The sign of a signed
         /// remainder follows the dividend, so -7 % 2 is -1.
         /// </summary>
-        public static ValueNode Modulo(ValueNode left, ValueNode right, bool isUnsigned)
+        public static ValueNode Remainder(ValueNode left, ValueNode right, bool isUnsigned)
         {
             if (isUnsigned)
             {

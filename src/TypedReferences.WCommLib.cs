@@ -612,9 +612,9 @@ public partial class ConvertibleValues
             return new EnumValue(enumValue);
         }
 
-        public override ValueNode AsValue()
+        public override ValueNode AsUnsigned()
         {
-            return accessor.AsValue();
+            return accessor.AsUnsigned();
         }
 
         public override object GetRawValue()

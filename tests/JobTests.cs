@@ -39,8 +39,8 @@ public partial class ConvertibleValues
             Assert.Equal(-2, Int32Value.Multiply(max, two, false, true).AsInt32());
             Assert.Equal(-3, Int32Value.Divide(minusSeven, two, false).AsInt32());
             Assert.Equal(2147483644, Int32Value.Divide(minusSeven, two, true).AsInt32());
-            Assert.Equal(-1, Int32Value.Modulo(minusSeven, two, false).AsInt32());
-            Assert.Equal(1, Int32Value.Modulo(minusSeven, two, true).AsInt32());
+            Assert.Equal(-1, Int32Value.Remainder(minusSeven, two, false).AsInt32());
+            Assert.Equal(1, Int32Value.Remainder(minusSeven, two, true).AsInt32());
             Assert.Equal(7, Int32Value.Negate(minusSeven).AsInt32());
         }
 
@@ -117,13 +117,13 @@ public partial class ConvertibleValues
         {
             ValueNode minusOne = new Int32Value(-1);
             ValueNode one = new Int32Value(1);
-            Assert.Equal(2, Int32Value.Select(one, new Int32Value(1), false).AsInt32());
-            Assert.Equal(4, Int32Value.Select(minusOne, one, false).AsInt32());
-            Assert.Equal(8, Int32Value.Select(minusOne, one, true).AsInt32());
+            Assert.Equal(2, Int32Value.Compare(one, new Int32Value(1), false).AsInt32());
+            Assert.Equal(4, Int32Value.Compare(minusOne, one, false).AsInt32());
+            Assert.Equal(8, Int32Value.Compare(minusOne, one, true).AsInt32());
             Assert.Equal(4, Int64Value.Compare(new Int64Value(-1), new Int64Value(1), false).AsInt32());
             Assert.Equal(8, Int64Value.Compare(new Int64Value(-1), new Int64Value(1), true).AsInt32());
-            Assert.Equal(8, FloatValue.ConvertToInt32(new FloatValue(2), new FloatValue(1), false).AsInt32());
-            Assert.Equal(4, FloatValue.ConvertToInt32(new FloatValue(float.NaN), new FloatValue(1), false).AsInt32());
+            Assert.Equal(8, FloatValue.Compare(new FloatValue(2), new FloatValue(1), false).AsInt32());
+            Assert.Equal(4, FloatValue.Compare(new FloatValue(float.NaN), new FloatValue(1), false).AsInt32());
             Assert.Equal(2, DoubleValue.Compare(new DoubleValue(0.0), new DoubleValue(-0.0), false).AsInt32());
             Assert.Equal(4, DoubleValue.Compare(new DoubleValue(1), new DoubleValue(double.NaN), false).AsInt32());
 
@@ -142,8 +142,8 @@ public partial class ConvertibleValues
             Assert.Equal((short)4464, seventyThousand.AsInt16());
             Assert.Equal((char)4464, seventyThousand.AsChar());
             Assert.True(seventyThousand.AsBoolean());
-            Assert.Equal(4294967295u, new Int32Value(-1).AsValue().AsUInt32());
-            Assert.Equal(ulong.MaxValue, new Int64Value(-1).AsValue().AsUInt64());
+            Assert.Equal(4294967295u, new Int32Value(-1).AsUnsigned().AsUInt32());
+            Assert.Equal(ulong.MaxValue, new Int64Value(-1).AsUnsigned().AsUInt64());
             Assert.Equal((byte)255, new SByteValue(-1).AsByte());
             Assert.Equal(-56, new UInt16Value(200).AsSByte());
             Assert.Equal(4294967295u, new Int16Value(-1).AsUInt32());
@@ -290,7 +290,7 @@ public partial class ConvertibleValues
             ValueNode wide = new EnumValue(WideEnum.Top);
             Assert.Equal(-1L, wide.AsInt64());
             Assert.Equal(TypeCode.Int64, wide.GetTypeCode());
-            Assert.Equal(ulong.MaxValue, wide.AsValue().AsUInt64());
+            Assert.Equal(ulong.MaxValue, wide.AsUnsigned().AsUInt64());
 
             wide.Assign(DayOfWeek.Friday);
             Assert.Equal(5, wide.AsInt32());

@@ -12,7 +12,7 @@ public partial class ConvertibleValues
             ValueNode one = new Int32Value(1);
             ValueNode max = new Int32Value(int.MaxValue);
             Assert.Throws<DivideByZeroException>(() => Int32Value.Divide(one, zero, false));
-            Assert.Throws<DivideByZeroException>(() => Int32Value.Modulo(one, zero, true));
+            Assert.Throws<DivideByZeroException>(() => Int32Value.Remainder(one, zero, true));
             Assert.Throws<OverflowException>(() => Int32Value.Add(max, one, true, false));
             Assert.Throws<OverflowException>(() => Int32Value.Subtract(zero, one, true, true));
             Assert.Throws<OverflowException>(() => Int32Value.Multiply(max, new Int32Value(2), true, false));
