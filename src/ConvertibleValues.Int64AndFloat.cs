@@ -35,9 +35,7 @@ public partial class ConvertibleValues
 
 		public static ValueNode BitwiseOr(ValueNode lhs, ValueNode rhs)
 		{
-			long lhs_ = lhs.AsInt64();
-			long rhs_ = rhs.AsInt64();
-			return new Int64Value(lhs_ | rhs_);
+			return new Int64Value(lhs.AsInt64() | rhs.AsInt64());
 		}
 
 		public static ValueNode Remainder(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
@@ -70,9 +68,7 @@ public partial class ConvertibleValues
 
 		public static ValueNode BitwiseXor(ValueNode lhs, ValueNode rhs)
 		{
-			long lhs_ = lhs.AsInt64();
-			long rhs_ = rhs.AsInt64();
-			return new Int64Value(lhs_ ^ rhs_);
+			return new Int64Value(lhs.AsInt64() ^ rhs.AsInt64());
 		}
 
 		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
@@ -119,8 +115,7 @@ public partial class ConvertibleValues
 
 		public static ValueNode Negate(ValueNode value_)
 		{
-			long operand = value_.AsInt64();
-			return new Int64Value(-operand);
+			return new Int64Value(-value_.AsInt64());
 		}
 
 		public override uint AsUInt32() { return (uint)longValue; }

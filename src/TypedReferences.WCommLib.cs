@@ -245,7 +245,7 @@ public partial class ConvertibleValues
 
         public override bool AsBoolean()
         {
-            return (object)methodBase != null;
+            return methodBase != null;
         }
 
         public override Type GetValueType()
@@ -578,15 +578,15 @@ public partial class ConvertibleValues
                 case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
-                    return new Int32Value(Convert.ToInt32((object)value));
+                    return new Int32Value(Convert.ToInt32(value));
                 case TypeCode.Byte:
                 case TypeCode.UInt16:
                 case TypeCode.UInt32:
-                    return new Int32Value((int)Convert.ToUInt32((object)value));
+                    return new Int32Value((int)Convert.ToUInt32(value));
                 case TypeCode.Int64:
-                    return new Int64Value(Convert.ToInt64((object)value));
+                    return new Int64Value(Convert.ToInt64(value));
                 case TypeCode.UInt64:
-                    return new Int64Value((long)Convert.ToUInt64((object)value));
+                    return new Int64Value((long)Convert.ToUInt64(value));
                 default:
                     throw new InvalidOperationException();
             }
