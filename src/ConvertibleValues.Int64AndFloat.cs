@@ -6,20 +6,20 @@ public partial class ConvertibleValues
 	{
 		public override ulong AsUInt64() { return (ulong)longValue; }
 
-		public static ValueNode ShiftRight(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
+		public static ValueNode ShiftRight(ValueNode value, ValueNode shift, bool isUnsigned)
 		{
-			if (unsigned_operands)
+			if (isUnsigned)
 			{
-				ulong value_ = lhs.AsUInt64();
-				int count = rhs.AsInt32();
+				ulong unsignedValue = value.AsUInt64();
+				int count = shift.AsInt32();
 				// The unsigned path shifts in zeros and the signed path below copies the sign bit.
 				// For example, -8 >> 1 gives 0x7FFFFFFFFFFFFFFC here but -4 there. Masking keeps
 				// the count in 0..63, so a count of 65 shifts by 1.
-				return new Int64Value((long)(value_ >> (count & 63)));
+				return new Int64Value((long)(unsignedValue >> (count & 63)));
 			}
-			long signed_value = lhs.AsInt64();
-			int shift = rhs.AsInt32();
-			return new Int64Value(signed_value >> (shift & 63));
+			long signedValue = value.AsInt64();
+			int shiftCount = shift.AsInt32();
+			return new Int64Value(signedValue >> (shiftCount & 63));
 		}
 
 		public override TypeCode GetTypeCode() { return TypeCode.Int64; }
@@ -33,89 +33,89 @@ public partial class ConvertibleValues
 		public override ValueNode AsUnsigned() { return new UInt64Value((ulong)longValue); }
 		public override float AsSingle() { return longValue; }
 
-		public static ValueNode BitwiseOr(ValueNode lhs, ValueNode rhs)
+		public static ValueNode BitwiseOr(ValueNode left, ValueNode right)
 		{
-			return new Int64Value(lhs.AsInt64() | rhs.AsInt64());
+			return new Int64Value(left.AsInt64() | right.AsInt64());
 		}
 
-		public static ValueNode Remainder(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
+		public static ValueNode Remainder(ValueNode left, ValueNode right, bool isUnsigned)
 		{
-			if (unsigned_operands)
+			if (isUnsigned)
 			{
-				ulong lhs_unsigned = lhs.AsUInt64();
-				ulong rhs_unsigned = rhs.AsUInt64();
+				ulong leftValue = left.AsUInt64();
+				ulong rightValue = right.AsUInt64();
 				// A zero divisor throws DivideByZeroException on either path.
-				return new Int64Value((long)(lhs_unsigned % rhs_unsigned));
+				return new Int64Value((long)(leftValue % rightValue));
 			}
-			long lhs_ = lhs.AsInt64();
-			long rhs_ = rhs.AsInt64();
-			return new Int64Value(lhs_ % rhs_);
+			long dividend = left.AsInt64();
+			long divisor = right.AsInt64();
+			return new Int64Value(dividend % divisor);
 		}
 
 		/// <summary>
 		/// Convert.ToInt64 rounds fractional inputs to the nearest even integer, so 2.5 gives 2 and
 		/// 3.5 gives 4. Values out of the long range throw.
 		/// </summary>
-		public override void Assign(object rhs) { longValue = Convert.ToInt64(rhs); }
+		public override void Assign(object value) { longValue = Convert.ToInt64(value); }
 
 		public override UIntPtr AsUIntPtr()
 		{
 			// On a 32-bit process only the low 32 bits are kept, zero-extended, so the UIntPtr
 			// constructor accepts the value. For example, -1 becomes 0xFFFFFFFF.
-			long value_ = UIntPtr.Size == 4 ? (uint)longValue : longValue;
-			return new UIntPtr((ulong)value_);
+			long value = UIntPtr.Size == 4 ? (uint)longValue : longValue;
+			return new UIntPtr((ulong)value);
 		}
 
-		public static ValueNode BitwiseXor(ValueNode lhs, ValueNode rhs)
+		public static ValueNode BitwiseXor(ValueNode left, ValueNode right)
 		{
-			return new Int64Value(lhs.AsInt64() ^ rhs.AsInt64());
+			return new Int64Value(left.AsInt64() ^ right.AsInt64());
 		}
 
-		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Subtract(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
 			long result;
-			if (unsigned_operands)
+			if (isUnsigned)
 			{
-				ulong lhs_unsigned = lhs.AsUInt64();
-				ulong rhs_unsigned = rhs.AsUInt64();
+				ulong leftValue = left.AsUInt64();
+				ulong rightValue = right.AsUInt64();
 				// When checked, a result below zero throws OverflowException. Unchecked, 1 - 2
 				// wraps to ulong.MaxValue, which is stored as -1.
-				result = (long)(checked_arithmetic ? checked(lhs_unsigned - rhs_unsigned) : unchecked(lhs_unsigned - rhs_unsigned));
+				result = (long)(checkOverflow ? checked(leftValue - rightValue) : unchecked(leftValue - rightValue));
 			}
 			else
 			{
-				long lhs_ = lhs.AsInt64();
-				long rhs_ = rhs.AsInt64();
-				result = checked_arithmetic ? checked(lhs_ - rhs_) : unchecked(lhs_ - rhs_);
+				long leftValue = left.AsInt64();
+				long rightValue = right.AsInt64();
+				result = checkOverflow ? checked(leftValue - rightValue) : unchecked(leftValue - rightValue);
 			}
 			return new Int64Value(result);
 		}
 
-		public static ValueNode Add(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Add(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
 			long result;
-			if (unsigned_operands)
+			if (isUnsigned)
 			{
-				ulong lhs_unsigned = lhs.AsUInt64();
-				ulong rhs_unsigned = rhs.AsUInt64();
+				ulong leftValue = left.AsUInt64();
+				ulong rightValue = right.AsUInt64();
 				// Checked unsigned addition throws when the sum passes ulong.MaxValue. Unchecked,
 				// it wraps before being stored as a signed bit pattern.
-				result = (long)(checked_arithmetic ? checked(lhs_unsigned + rhs_unsigned) : unchecked(lhs_unsigned + rhs_unsigned));
+				result = (long)(checkOverflow ? checked(leftValue + rightValue) : unchecked(leftValue + rightValue));
 			}
 			else
 			{
-				long lhs_ = lhs.AsInt64();
-				long rhs_ = rhs.AsInt64();
-				result = checked_arithmetic ? checked(lhs_ + rhs_) : unchecked(lhs_ + rhs_);
+				long leftValue = left.AsInt64();
+				long rightValue = right.AsInt64();
+				result = checkOverflow ? checked(leftValue + rightValue) : unchecked(leftValue + rightValue);
 			}
 			return new Int64Value(result);
 		}
 
 		public override int AsInt32() { return (int)longValue; }
 
-		public static ValueNode Negate(ValueNode value_)
+		public static ValueNode Negate(ValueNode value)
 		{
-			return new Int64Value(-value_.AsInt64());
+			return new Int64Value(-value.AsInt64());
 		}
 
 		public override uint AsUInt32() { return (uint)longValue; }
@@ -130,17 +130,17 @@ public partial class ConvertibleValues
 	{
 		private float floatValue;
 
-		public static ValueNode Negate(ValueNode value_) { return new FloatValue(-value_.AsSingle()); }
+		public static ValueNode Negate(ValueNode value) { return new FloatValue(-value.AsSingle()); }
 
 		public override double AsDouble() { return floatValue; }
 
-		public static ValueNode Add(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Add(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
 			// With unsigned operands, an Int64Value is read through AsUnsigned as its unsigned bit
 			// pattern, so -1 counts as about 1.8e19.
-			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
-			return new FloatValue(lhs_ + rhs_);
+			float leftValue = (isUnsigned ? left.AsUnsigned() : left).AsSingle();
+			float rightValue = (isUnsigned ? right.AsUnsigned() : right).AsSingle();
+			return new FloatValue(leftValue + rightValue);
 		}
 
 		public override sbyte AsSByte() { return (sbyte)floatValue; }
@@ -152,14 +152,14 @@ public partial class ConvertibleValues
 		/// Any nonzero value gives true, and NaN does too.
 		/// </summary>
 		public override bool AsBoolean() { return Convert.ToBoolean(floatValue); }
-		public override void Assign(object rhs) { floatValue = Convert.ToSingle(rhs); }
+		public override void Assign(object value) { floatValue = Convert.ToSingle(value); }
 		public override uint AsUInt32() { return (uint)floatValue; }
 
-		public static ValueNode Multiply(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Multiply(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
-			return new FloatValue(lhs_ * rhs_);
+			float leftValue = (isUnsigned ? left.AsUnsigned() : left).AsSingle();
+			float rightValue = (isUnsigned ? right.AsUnsigned() : right).AsSingle();
+			return new FloatValue(leftValue * rightValue);
 		}
 
 		public override IntPtr AsIntPtr()
@@ -169,7 +169,7 @@ public partial class ConvertibleValues
 			return new IntPtr(IntPtr.Size == 4 ? (int)floatValue : (long)floatValue);
 		}
 
-		public override object ConvertToType(Type type, bool unsigned_source)
+		public override object ConvertToType(Type type, bool isUnsigned)
 		{
 			if (type == typeof(IntPtr))
 			{
@@ -186,11 +186,11 @@ public partial class ConvertibleValues
 			case TypeCode.SByte:
 				// The whole expression is checked, so with an unsigned source a negative float
 				// throws at the uint step. Only values that fit in both uint and sbyte pass.
-				return unsigned_source ? checked((sbyte)(uint)floatValue) : checked((sbyte)floatValue);
+				return isUnsigned ? checked((sbyte)(uint)floatValue) : checked((sbyte)floatValue);
 			case TypeCode.Byte:
 				return checked((byte)floatValue);
 			case TypeCode.Int16:
-				return unsigned_source ? checked((short)(uint)floatValue) : checked((short)floatValue);
+				return isUnsigned ? checked((short)(uint)floatValue) : checked((short)floatValue);
 			case TypeCode.UInt16:
 				return checked((ushort)floatValue);
 			case TypeCode.Int32:
@@ -209,11 +209,11 @@ public partial class ConvertibleValues
 
 		public override short AsInt16() { return (short)floatValue; }
 
-		public static ValueNode Divide(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
+		public static ValueNode Divide(ValueNode left, ValueNode right, bool isUnsigned)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
-			return new FloatValue(lhs_ / rhs_);
+			float leftValue = (isUnsigned ? left.AsUnsigned() : left).AsSingle();
+			float rightValue = (isUnsigned ? right.AsUnsigned() : right).AsSingle();
+			return new FloatValue(leftValue / rightValue);
 		}
 
 		public override int AsInt32() { return (int)floatValue; }
@@ -226,26 +226,26 @@ public partial class ConvertibleValues
 		public override ushort AsUInt16() { return (ushort)floatValue; }
 		public override char AsChar() { return (char)(ushort)floatValue; }
 
-		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Subtract(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
-			return new FloatValue(lhs_ - rhs_);
+			float leftValue = (isUnsigned ? left.AsUnsigned() : left).AsSingle();
+			float rightValue = (isUnsigned ? right.AsUnsigned() : right).AsSingle();
+			return new FloatValue(leftValue - rightValue);
 		}
 
 		public override float AsSingle() { return floatValue; }
 
 		// Comparison flags: 2 = equal, 4 = less (or unordered), 8 = greater.
-		public static ValueNode Compare(ValueNode lhs, ValueNode rhs, bool unsigned_operands)
+		public static ValueNode Compare(ValueNode left, ValueNode right, bool isUnsigned)
 		{
-			float lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsSingle();
-			float rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsSingle();
+			float leftValue = (isUnsigned ? left.AsUnsigned() : left).AsSingle();
+			float rightValue = (isUnsigned ? right.AsUnsigned() : right).AsSingle();
 			int flags;
-			if (lhs_ == rhs_)
+			if (leftValue == rightValue)
 			{
 				flags = 2;
 			}
-			else if (lhs_ > rhs_)
+			else if (leftValue > rightValue)
 			{
 				flags = 8;
 			}
@@ -270,18 +270,18 @@ public partial class ConvertibleValues
 		public override ulong AsUInt64() { return (ulong)doubleValue; }
 		public override short AsInt16() { return (short)doubleValue; }
 
-		public static ValueNode Add(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Add(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
-			double lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsDouble();
-			double rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsDouble();
-			return new DoubleValue(lhs_ + rhs_);
+			double leftValue = (isUnsigned ? left.AsUnsigned() : left).AsDouble();
+			double rightValue = (isUnsigned ? right.AsUnsigned() : right).AsDouble();
+			return new DoubleValue(leftValue + rightValue);
 		}
 
-		public static ValueNode Subtract(ValueNode lhs, ValueNode rhs, bool checked_arithmetic, bool unsigned_operands)
+		public static ValueNode Subtract(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
 		{
-			double lhs_ = (unsigned_operands ? lhs.AsUnsigned() : lhs).AsDouble();
-			double rhs_ = (unsigned_operands ? rhs.AsUnsigned() : rhs).AsDouble();
-			return new DoubleValue(lhs_ - rhs_);
+			double leftValue = (isUnsigned ? left.AsUnsigned() : left).AsDouble();
+			double rightValue = (isUnsigned ? right.AsUnsigned() : right).AsDouble();
+			return new DoubleValue(leftValue - rightValue);
 		}
 
 		public override sbyte AsSByte() { return (sbyte)doubleValue; }

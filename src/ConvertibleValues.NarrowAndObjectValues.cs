@@ -5,12 +5,12 @@ public partial class ConvertibleValues
 {
     private sealed partial class DoubleValue : NumericValue
     {
-        public static ValueNode Multiply(ValueNode left, ValueNode right, bool overflowCheck, bool convertOperands)
+        public static ValueNode Multiply(ValueNode left, ValueNode right, bool checkOverflow, bool isUnsigned)
         {
-            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
+            double leftValue = (isUnsigned ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (isUnsigned ? right.AsUnsigned() : right).AsDouble();
             double product;
-            if (!overflowCheck)
+            if (!checkOverflow)
             {
                 product = leftValue * rightValue;
             }
@@ -21,10 +21,10 @@ public partial class ConvertibleValues
             return new DoubleValue(product);
         }
 
-        public static ValueNode Divide(ValueNode left, ValueNode right, bool convertOperands)
+        public static ValueNode Divide(ValueNode left, ValueNode right, bool isUnsigned)
         {
-            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
+            double leftValue = (isUnsigned ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (isUnsigned ? right.AsUnsigned() : right).AsDouble();
             // A zero divisor never throws: 1.0 / 0.0 is positive infinity and 0.0 / 0.0 is NaN.
             return new DoubleValue(leftValue / rightValue);
         }
@@ -37,10 +37,10 @@ public partial class ConvertibleValues
         }
 
         // Result flags: 2 = equal, 4 = less or unordered, 8 = greater.
-        public static ValueNode Compare(ValueNode left, ValueNode right, bool convertOperands)
+        public static ValueNode Compare(ValueNode left, ValueNode right, bool isUnsigned)
         {
-            double leftValue = (convertOperands ? left.AsUnsigned() : left).AsDouble();
-            double rightValue = (convertOperands ? right.AsUnsigned() : right).AsDouble();
+            double leftValue = (isUnsigned ? left.AsUnsigned() : left).AsDouble();
+            double rightValue = (isUnsigned ? right.AsUnsigned() : right).AsDouble();
             int result;
             // Equality is tested first, so 0.0 against -0.0 gives 2. Any NaN operand fails both
             // tests and lands on 4, as does 1.0 against 2.0; 3.0 against 2.0 gives 8.
@@ -73,7 +73,7 @@ public partial class ConvertibleValues
 
         public static ValueNode Negate(ValueNode value)
         {
-            // Operands are never converted here, unlike in Multiply and Divide. Negating 0.0
+            // Operands are never read as unsigned here, unlike in Multiply and Divide. Negating 0.0
             // yields -0.0.
             return new DoubleValue(-value.AsDouble());
         }
@@ -802,9 +802,9 @@ public partial class ConvertibleValues
             return new PointerValue(boxedObject, targetType);
         }
 
-        public override object ConvertToType(Type type, bool flag)
+        public override object ConvertToType(Type type, bool isUnsigned)
         {
-            return inner.ConvertToType(type, flag);
+            return inner.ConvertToType(type, isUnsigned);
         }
 
         public override TypeCode GetTypeCode()

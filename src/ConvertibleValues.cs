@@ -109,7 +109,7 @@ public partial class ConvertibleValues
             return Convert.ToSingle(this.GetRawValue());
         }
 
-        public virtual object ConvertToType(Type targetType, bool checkOverflow)
+        public virtual object ConvertToType(Type targetType, bool isUnsigned)
         {
             throw new InvalidOperationException();
         }
@@ -352,9 +352,9 @@ public partial class ConvertibleValues
         /// </summary>
         public static ValueNode ShiftLeft(ValueNode value, ValueNode shift)
         {
-            int intValue = value.AsInt32();
+            int operand = value.AsInt32();
             int count = shift.AsInt32();
-            return new Int32Value(intValue << (count & 31));
+            return new Int32Value(operand << (count & 31));
         }
 
         public static ValueNode BitwiseOr(ValueNode left, ValueNode right)
@@ -558,9 +558,9 @@ public partial class ConvertibleValues
 
         public static ValueNode ShiftLeft(ValueNode value, ValueNode shift)
         {
-            long longValue = value.AsInt64();
+            long operand = value.AsInt64();
             int count = shift.AsInt32();
-            return new Int64Value(longValue << (count & 63));
+            return new Int64Value(operand << (count & 63));
         }
 
         /// <summary>

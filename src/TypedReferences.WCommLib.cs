@@ -306,9 +306,9 @@ public partial class ConvertibleValues
             return typeof(IntPtr);
         }
 
-        public override object ConvertToType(Type targetType, bool isChecked)
+        public override object ConvertToType(Type targetType, bool isUnsigned)
         {
-            return valueAccessor.ConvertToType(targetType, isChecked);
+            return valueAccessor.ConvertToType(targetType, isUnsigned);
         }
 
         public override long AsInt64()
@@ -499,9 +499,9 @@ public partial class ConvertibleValues
             valueAccessor = WrapUIntPtr(pointer);
         }
 
-        public override object ConvertToType(Type targetType, bool isChecked)
+        public override object ConvertToType(Type targetType, bool isUnsigned)
         {
-            return valueAccessor.ConvertToType(targetType, isChecked);
+            return valueAccessor.ConvertToType(targetType, isUnsigned);
         }
 
         public override float AsSingle()
@@ -526,9 +526,9 @@ public partial class ConvertibleValues
         private ValueNode accessor;
         private Enum enumValue;
 
-        public override object ConvertToType(Type targetType, bool isChecked)
+        public override object ConvertToType(Type targetType, bool isUnsigned)
         {
-            return accessor.ConvertToType(targetType, isChecked);
+            return accessor.ConvertToType(targetType, isUnsigned);
         }
 
         public override double AsDouble()
